@@ -3,7 +3,7 @@
 # The error cases need a display: run it under xvfb-run.
 set -u
 cd "$(dirname "$0")/.."
-dotnet build -c Release -v q -nologo >/dev/null || { echo "build failed"; exit 1; }
+dotnet build -c Release -v q -nologo || { echo "build failed"; exit 1; }
 built=$PWD/bin/Release/net48/launcher
 module=$PWD/stubs/LauncherUpdate/bin/Release/net48/LauncherUpdate.dll
 pass=0 fail=0 tmp=$(mktemp -d)
